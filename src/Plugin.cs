@@ -198,7 +198,7 @@ internal class AiState
     /// Starts at -1, so the first read of Settings looks the creature up unless
     /// CreatureOverrides.Version happens to be -1.
     /// </summary>
-    private CreatureSettings settings = CreatureSettings.Default;
+    private CreatureSettings settings = CreatureSettings.Defaults;
     private int settingsVersion = -1;
 
     public CreatureSettings Settings
