@@ -33,7 +33,7 @@ squitoAi.m_timeSinceAttacking = 0f;
 Run(2f, squitoAi);
 Console.WriteLine($"Deathsquito is {Utils.DistanceXZ(squito.transform.position, player.transform.position):0.0} m away");
 
-Console.WriteLine("\n# Console: bea_creatures 20 (a tamed boar and a troll near the player as well)");
+Console.WriteLine("\n# Console: bea_creatures 20 (a tamed boar and a boss troll near the player as well)");
 Creature<Character>("Boar(Clone)", 2f, 2f).character.m_tamed = true;
 Creature<Character>("Troll(Clone)", -2f, 2f).character.m_boss = true;
 console.TryRunCommand("bea_creatures 20");

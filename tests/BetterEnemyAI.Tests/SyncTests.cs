@@ -34,8 +34,11 @@ public class SyncTests : Scene
 
         Time.Advance(21f);
         Assert.DoesNotContain(Log, line => line.Contains("doesn't have BetterEnemyAI"));
-        client.OnDestroy();
+        ZNet.instance = client;
+        Set("2 - Circling", "FlyingAfterAttack", FlyingMode.Hover);
         Assert.Equal(FlyingMode.Vanilla, BetterEnemyAI.Plugin.FlyingAfterAttack.Value);
+        client.OnDestroy();
+        Assert.Equal(FlyingMode.Hover, BetterEnemyAI.Plugin.FlyingAfterAttack.Value);
     }
 
     [Fact]
