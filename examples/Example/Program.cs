@@ -49,7 +49,6 @@ boar.m_dead = true;
 
 Console.WriteLine("\n# Chase: a greydwarf gives up on a player standing on a rock and walks back");
 player.transform.position = new Vector3(1000f, 3f, 0f);
-ZoneSystem.instance.m_groundHeight = 0f;
 (Character dwarf, MonsterAI dwarfAi) = Creature<Character>("Greydwarf(Clone)", 1000f, -20f);
 Run(12f, dwarfAi);
 Console.WriteLine($"Greydwarf target: {(dwarfAi.GetTargetCreature() == null ? "none" : "player")}, at {dwarf.transform.position}");

@@ -90,7 +90,9 @@ public class ChaseTests : Scene
     public void PlayerBuildingsKeepStructureAttackersOnTheChase()
     {
         Player.transform.position += Vector3.up * 3f;
-        Spawn<Player>("Wall", 3f, 0f).gameObject.AddComponent<Piece>();
+        GameObject wall = new("Wall");
+        wall.transform.position = Origin + new Vector3(3f, 0f, 0f);
+        wall.AddComponent<Piece>();
         MonsterAI troll = Creature("Troll", 0f, -10f);
         Run(10f, troll);
         Assert.Same(Player, troll.GetTargetCreature());
