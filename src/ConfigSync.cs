@@ -125,7 +125,7 @@ namespace BetterEnemyAI
             ZPackage pkg = new ZPackage();
             // The package holds the version string, the entry count, then a key string and a value
             // string per entry. OnConfig must read them in exactly this order.
-            pkg.Write("1.5.5");
+            pkg.Write(Plugin.Version);
             pkg.Write(settings.Count);
             foreach (ISynced setting in settings)
             {
@@ -160,16 +160,16 @@ namespace BetterEnemyAI
             }
             Plugin.Log.LogInfo("Using the server's BetterEnemyAI settings.");
 
-            if (serverVersion != "1.5.5" && !warnedMismatch)
+            if (serverVersion != Plugin.Version && !warnedMismatch)
             {
                 warnedMismatch = true;
-                string message = $"BetterEnemyAI version mismatch: server has {serverVersion}, you have 1.5.5.";
+                string message = $"BetterEnemyAI version mismatch: server has {serverVersion}, you have {Plugin.Version}.";
                 Plugin.Log.LogWarning(message);
                 Plugin.Instance.StartCoroutine(WarnOnceInGame(message, ZNet.instance));
             }
             // The reply is sent even on a mismatch, so the host records this player as having the
             // mod.
-            rpc.Invoke(HelloRpc, "1.5.5");
+            rpc.Invoke(HelloRpc, Plugin.Version);
         }
 
         private static IEnumerator WarnOnceInGame(string message, ZNet session)
@@ -202,9 +202,9 @@ namespace BetterEnemyAI
                 return;
             }
             peersWithMod.Add(peer.m_uid);
-            if (clientVersion != "1.5.5")
+            if (clientVersion != Plugin.Version)
             {
-                Warn($"{peer.m_playerName} has BetterEnemyAI {clientVersion}, the server has 1.5.5.");
+                Warn($"{peer.m_playerName} has BetterEnemyAI {clientVersion}, the server has {Plugin.Version}.");
             }
         }
 
