@@ -12,7 +12,6 @@ using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
 using UnityEngine;
 
 /*
@@ -30,18 +29,9 @@ namespace BetterEnemyAI
         /// Listeners are told whenever the effective Value may have changed: a local edit, a server
         /// value arriving, or a server value being dropped.
         /// </summary>
-        private Action changed;
+        public event Action Changed;
         private bool hasServerValue;
         private T serverValue;
-
-        public event Action Changed
-        {
-            // This is a lock-free add. It reads the current delegate, builds the combined one, and
-            // swaps it in only if no other thread replaced the delegate meanwhile; otherwise it
-            // retries with the newer one, so no subscription is lost. Remove works the same way.
-            add { Action old; Action cur = changed; do { old = cur; Action next = (Action)Delegate.Combine(old, value); cur = Interlocked.CompareExchange(ref changed, next, old); } while (cur != old); }
-            remove { Action old; Action cur = changed; do { old = cur; Action next = (Action)Delegate.Remove(old, value); cur = Interlocked.CompareExchange(ref changed, next, old); } while (cur != old); }
-        }
 
         public Synced(ConfigEntry<T> entry)
         {
@@ -82,7 +72,7 @@ namespace BetterEnemyAI
             RaiseChanged();
         }
 
-        private void RaiseChanged() => changed?.Invoke();
+        private void RaiseChanged() => Changed?.Invoke();
     }
 
     internal static class ConfigSync
