@@ -132,7 +132,7 @@ namespace BetterEnemyAI
         {
             AiState state = AiState.Get(__instance);
             Character target = ___m_targetCreature;
-            bool hunting = ((BaseAI)__instance).HuntPlayer();
+            bool hunting = __instance.HuntPlayer();
             // Raid hunters are only handled when AffectRaidMonsters is set.
             bool affected = Plugin.Affects(___m_character, state) && (!hunting || Plugin.AffectRaidMonsters.Value);
 
@@ -149,7 +149,7 @@ namespace BetterEnemyAI
 
                 // Taken as the sign that vanilla itself just dropped the target: no target, not
                 // alerted, the timer at exactly 5 and the attack timer at zero.
-                bool vanillaGaveUp = target == null && !((BaseAI)__instance).IsAlerted()
+                bool vanillaGaveUp = target == null && !__instance.IsAlerted()
                     && ___m_updateTargetTimer == 5f && ___m_timeSinceAttacking == 0f;
 
                 if (vanillaGaveUp)
@@ -196,7 +196,7 @@ namespace BetterEnemyAI
             }
 
             CreatureSettings settings = state.Settings;
-            float giveUpTime = settings.GiveUpWhenNotSensed;
+            float giveUpWhenNotSensed = settings.GiveUpWhenNotSensed;
             float giveUpWhenNoCombat = settings.GiveUpWhenNoCombat;
             float maxChaseDistance = settings.MaxChaseDistance;
 
@@ -213,7 +213,7 @@ namespace BetterEnemyAI
             GiveUpReason giveUp = GiveUpReason.None;
             // A setting of zero or less disables its check. Example for NoCombat: limit 30, chase
             // age 40, last attack 35 s ago, last hurt 31 s ago, so every test exceeds 30.
-            if (giveUpTime > 0f && ___m_timeSinceSensedTargetCreature > giveUpTime)
+            if (giveUpWhenNotSensed > 0f && ___m_timeSinceSensedTargetCreature > giveUpWhenNotSensed)
             {
                 giveUp = GiveUpReason.NotSensed;
             }
@@ -257,13 +257,12 @@ namespace BetterEnemyAI
                 state.GaveUpTime = Time.time;
             }
 
-            Vector3 chaseStart = state.ChaseStart;
             EndChase(state);
 
             // The chase start becomes the spot the creature walks back to.
             if (!hunting)
             {
-                StartReturn(__instance, state, settings, chaseStart);
+                StartReturn(__instance, state, settings, state.ChaseStart);
             }
         }
 
