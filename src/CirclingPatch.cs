@@ -134,10 +134,10 @@ internal static class RetreatPatch
 
     private static int solidMask;
 
-    private static readonly System.Action<BaseAI, Vector3> lookTowards = AccessTools.MethodDelegate<System.Action<BaseAI, Vector3>>(
+    private static readonly Action<BaseAI, Vector3> lookTowards = AccessTools.MethodDelegate<Action<BaseAI, Vector3>>(
         AccessTools.Method(typeof(BaseAI), "LookTowards", new[] { typeof(Vector3) }));
 
-    private static readonly System.Action<BaseAI> chargeStop = AccessTools.MethodDelegate<System.Action<BaseAI>>(
+    private static readonly Action<BaseAI> chargeStop = AccessTools.MethodDelegate<Action<BaseAI>>(
         AccessTools.Method(typeof(BaseAI), "ChargeStop"));
 
     /// <summary>
@@ -280,13 +280,13 @@ internal static class RepositionPatch
     private const float MinRangeMargin = 1f;
     private const float TooCloseMargin = 0.75f;
 
-    private static readonly System.Func<BaseAI, float, Vector3, float, bool, bool> moveTo = AccessTools.MethodDelegate<System.Func<BaseAI, float, Vector3, float, bool, bool>>(
+    private static readonly Func<BaseAI, float, Vector3, float, bool, bool> moveTo = AccessTools.MethodDelegate<Func<BaseAI, float, Vector3, float, bool, bool>>(
         AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }));
-    private static readonly System.Action<BaseAI, Vector3> lookAt = AccessTools.MethodDelegate<System.Action<BaseAI, Vector3>>(
+    private static readonly Action<BaseAI, Vector3> lookAt = AccessTools.MethodDelegate<Action<BaseAI, Vector3>>(
         AccessTools.Method(typeof(BaseAI), "LookAt", new[] { typeof(Vector3) }));
-    private static readonly System.Action<BaseAI> stopMoving = AccessTools.MethodDelegate<System.Action<BaseAI>>(
+    private static readonly Action<BaseAI> stopMoving = AccessTools.MethodDelegate<Action<BaseAI>>(
         AccessTools.Method(typeof(BaseAI), "StopMoving"));
-    private static readonly System.Action<BaseAI> chargeStop = AccessTools.MethodDelegate<System.Action<BaseAI>>(
+    private static readonly Action<BaseAI> chargeStop = AccessTools.MethodDelegate<Action<BaseAI>>(
         AccessTools.Method(typeof(BaseAI), "ChargeStop"));
 
     private static bool Prefix(BaseAI __instance, float __0, Vector3 __1, float __2, Character ___m_character)
@@ -401,10 +401,10 @@ internal static class RunUpPatch
     private const float RunUpStuckTime = 2f;
     private const float RunUpPause = 3f;
 
-    private static readonly System.Func<BaseAI, float, Vector3, float, bool, bool> moveTo = AccessTools.MethodDelegate<System.Func<BaseAI, float, Vector3, float, bool, bool>>(
+    private static readonly Func<BaseAI, float, Vector3, float, bool, bool> moveTo = AccessTools.MethodDelegate<Func<BaseAI, float, Vector3, float, bool, bool>>(
         AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }));
 
-    private static readonly System.Reflection.FieldInfo updateWeaponTimer = AccessTools.Field(typeof(MonsterAI), "m_updateWeaponTimer");
+    private static readonly FieldInfo updateWeaponTimer = AccessTools.Field(typeof(MonsterAI), "m_updateWeaponTimer");
 
     private static bool Prefix(BaseAI __instance, float __0, Character ___m_character)
     {
